@@ -29,7 +29,7 @@ namespace SnmpSharpNet
             switch (Type)
             {
                 case 0x02:
-                    return Number(true).ToString();
+                    return Number(data, true).ToString();
                 case 0x04:
                 case 0x44:
                     if (data.All(b => b >= 0x20 || b == '\r' || b == '\n' || b == '\t'))
@@ -53,13 +53,14 @@ namespace SnmpSharpNet
                 case 0x42:
                 case 0x43:
                 case 0x46:
-                    return ((ulong)Number(false)).ToString();
+                    return ((ulong)Number(data, false)).ToString();
                 default:
                     return SnmpConstants.GetTypeName(Type);
             }
         }
 
-        private long Number(bool signed)
+        // A big-endian two's complement (signed) or unsigned integer.
+        internal static long Number(byte[] data, bool signed)
         {
             long v = signed && data.Length > 0 && (data[0] & 0x80) != 0 ? -1 : 0;
             foreach (byte b in data)
@@ -176,10 +177,7 @@ namespace SnmpSharpNet
 
         public int Int()
         {
-            int v = 0;
-            foreach (byte b in Bytes(0x02))
-                v = (v << 8) | b;
-            return v;
+            return (int)AsnType.Number(Bytes(0x02), true);
         }
 
         public byte Peek() { return buf[Pos]; }
