@@ -27,6 +27,8 @@ namespace RenneVex
 
         public static List<TrapMsg> gTrapMsgList = new List<TrapMsg>();
         public static List<TrapMsg> gTrapMsgListSe = new List<TrapMsg>();
+        private static readonly object gTrapMsgLock = new object();
+        private static readonly object gLogLock = new object();
         public static List<SNMPV3Receiver> gSNMPV3UserList = new List<SNMPV3Receiver>();
         public static List<MySqlSetting> gMySqlUserList = new List<MySqlSetting>();
         public static List<User> gUserList = new List<User>();
@@ -94,24 +96,27 @@ namespace RenneVex
                 Directory.CreateDirectory(logPath);
             }
             String filePath = AppDomain.CurrentDomain.BaseDirectory + @"Log\" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
-            try
+            lock (gLogLock)
             {
-                using (StreamWriter sw = File.AppendText(filePath))
+                try
                 {
-                    sw.WriteLine(DateTime.Now.ToString(@"HH:mm:ss yyyy-MM-dd: ") + logString + "\r\n");
-                    sw.Flush();
-                    sw.Close();
-                    sw.Dispose();
+                    using (StreamWriter sw = File.AppendText(filePath))
+                    {
+                        sw.WriteLine(DateTime.Now.ToString(@"HH:mm:ss yyyy-MM-dd: ") + logString + "\r\n");
+                        sw.Flush();
+                        sw.Close();
+                        sw.Dispose();
+                    }
                 }
-            }
-            catch (IOException e)
-            {
-                using (StreamWriter sw = File.AppendText(filePath))
+                catch (IOException e)
                 {
-                    sw.WriteLine(DateTime.Now.ToString(@"HH:mm:ss yyyy-MM-dd: ") + e.Message + "\r\n");
-                    sw.Flush();
-                    sw.Close();
-                    sw.Dispose();
+                    using (StreamWriter sw = File.AppendText(filePath))
+                    {
+                        sw.WriteLine(DateTime.Now.ToString(@"HH:mm:ss yyyy-MM-dd: ") + e.Message + "\r\n");
+                        sw.Flush();
+                        sw.Close();
+                        sw.Dispose();
+                    }
                 }
             }
         }
@@ -234,6 +239,7 @@ namespace RenneVex
                 catch (Exception ex)
                 {
                     WritLog("Ex1005"+ ex.ToString());
+                    socket.Close();
                     return;
                 }
                 int inlen = -1;
@@ -264,7 +270,15 @@ namespace RenneVex
                         DateTime TimeNow = DateTime.Now;
                         String strTime = TimeNow.ToString("G");
 
-                        int ver = SnmpPacket.GetProtocolVersion(indata, inlen);
+                        int ver = -1;
+                        try
+                        {
+                            ver = SnmpPacket.GetProtocolVersion(indata, inlen);
+                        }
+                        catch (Exception ex)
+                        {
+                            WritLog("Ex1009" + ex.ToString());
+                        }
                         if (ver == (int)SnmpVersion.Ver1 && gEnableV1)
                         {
                             bParseFlag = true;
@@ -327,7 +341,16 @@ namespace RenneVex
                         else if (ver == (int)SnmpVersion.Ver3 && gEnableV3)
                         {
                             SnmpV3Packet pkt = new SnmpV3Packet();
-                            UserSecurityModel parms = pkt.GetUSM(indata, inlen);
+                            UserSecurityModel parms;
+                            try
+                            {
+                                parms = pkt.GetUSM(indata, inlen);
+                            }
+                            catch (Exception ex)
+                            {
+                                WritLog("Ex1009" + ex.ToString());
+                                continue;
+                            }
                             if (parms.EngineId.Length > 0 && parms.SecurityName.Length > 0)
                             {
                                 bParseFlag = true;
@@ -456,46 +479,49 @@ namespace RenneVex
             if (!gTrapToEventEnableFlag) {
                 return;
             }
-            TrapMsg trap = new TrapMsg();
-            if (gTrapMsgLisStep == 1)
+            lock (gTrapMsgLock)
             {
-                trap.Cnt = gTrapMsgList.Count().ToString();
-                trap.Time = strTime;
-                trap.IP = srtIP;
-                trap.Message = strReceiveMsg;
-                gTrapMsgList.Add(trap);
+                TrapMsg trap = new TrapMsg();
+                if (gTrapMsgLisStep == 1)
+                {
+                    trap.Cnt = gTrapMsgList.Count().ToString();
+                    trap.Time = strTime;
+                    trap.IP = srtIP;
+                    trap.Message = strReceiveMsg;
+                    gTrapMsgList.Add(trap);
 
-            }
-            else if (gTrapMsgLisStep == 2)
-            {
-                trap.Cnt = gTrapMsgListSe.Count().ToString();
-                trap.Time = strTime;
-                trap.IP = srtIP;
-                trap.Message = strReceiveMsg;
-                gTrapMsgListSe.Add(trap);
-            }
-            else
-            {
-                WritLog("Receive Step OverLoad!");
-            }
-            if (gTrapMsgList.Count() == gTotalCnt)
-            {
-                gTrapMsgLisStep = 2;
-            }
+                }
+                else if (gTrapMsgLisStep == 2)
+                {
+                    trap.Cnt = gTrapMsgListSe.Count().ToString();
+                    trap.Time = strTime;
+                    trap.IP = srtIP;
+                    trap.Message = strReceiveMsg;
+                    gTrapMsgListSe.Add(trap);
+                }
+                else
+                {
+                    WritLog("Receive Step OverLoad!");
+                }
+                if (gTrapMsgList.Count() == gTotalCnt)
+                {
+                    gTrapMsgLisStep = 2;
+                }
 
-            if (gTrapMsgListSe.Count() == gTotalCnt)
-            {
-                gTrapMsgLisStep = 1;
-            }
+                if (gTrapMsgListSe.Count() == gTotalCnt)
+                {
+                    gTrapMsgLisStep = 1;
+                }
 
-            if (gTrapMsgListSe.Count() == gTotalCnt && gTrapMsgList.Count() == gTotalCnt)
-            { 
-                WritLog("Receive List OverLoad! ");
+                if (gTrapMsgListSe.Count() == gTotalCnt && gTrapMsgList.Count() == gTotalCnt)
+                { 
+                    WritLog("Receive List OverLoad! ");
+                }
+                
+                gUpdateTrapFlag = true;
+                gUpdateTrapCnt = gTrapMsgList.Count();
+                gUpdateTrapCntSe = gTrapMsgListSe.Count();
             }
-            
-            gUpdateTrapFlag = true;
-            gUpdateTrapCnt = gTrapMsgList.Count();
-            gUpdateTrapCntSe = gTrapMsgListSe.Count();
         }
 
         public void StopTrapToEvent()
@@ -521,7 +547,10 @@ namespace RenneVex
             {
                 if (gUpdateTrapFlag)
                 {                        
-                   gUpdateTrapFlag = false;
+                   lock (gTrapMsgLock)
+                   {
+                       gUpdateTrapFlag = false;
+                   }
 
                    try
                     {
@@ -558,11 +587,14 @@ namespace RenneVex
                    // Do any final work here.
                    finally
                    {
-                        if (gUpdateTrapCntNew == gTotalCnt) {
-                            gUpdateTrapCntOld = 0;
-                            gUpdateTrapCntNew = 0;
-                            gUpdateTrapCnt = 0;
-                            gTrapMsgList.Clear();
+                        lock (gTrapMsgLock)
+                        {
+                            if (gUpdateTrapCntNew == gTotalCnt) {
+                                gUpdateTrapCntOld = 0;
+                                gUpdateTrapCntNew = 0;
+                                gUpdateTrapCnt = 0;
+                                gTrapMsgList.Clear();
+                            }
                         }
                    }
 
@@ -600,11 +632,14 @@ namespace RenneVex
                    // Do any final work here.
                    finally
                    {
-                       if (gUpdateTrapCntNewSe == gTotalCnt) {
-                           gUpdateTrapCntOldSe = 0;
-                           gUpdateTrapCntNewSe = 0;
-                           gUpdateTrapCntSe = 0;
-                           gTrapMsgListSe.Clear();
+                       lock (gTrapMsgLock)
+                       {
+                           if (gUpdateTrapCntNewSe == gTotalCnt) {
+                               gUpdateTrapCntOldSe = 0;
+                               gUpdateTrapCntNewSe = 0;
+                               gUpdateTrapCntSe = 0;
+                               gTrapMsgListSe.Clear();
+                           }
                        }
                    }
                 }
@@ -717,7 +752,7 @@ namespace RenneVex
                 }
                 dr.Close();
             }
-            catch (SqlException MySqlEx)
+            catch (Exception MySqlEx)
             {
                 WritLog("Ex1017" + MySqlEx.Message);
             }
@@ -756,7 +791,7 @@ namespace RenneVex
                 }
                 dr.Close();
             }
-            catch (SqlException MySqlEx)
+            catch (Exception MySqlEx)
             {
                 WritLog("Ex1018" + MySqlEx.Message);
             }
@@ -781,7 +816,7 @@ namespace RenneVex
         private string read_SNMPCFG_From_MySql()
         {
             int nNum = 1;
-            String cID = "";
+            String cID = "162";
 
             SqlConnection mySqlConnection = new SqlConnection(BuildConnectionString());
             SqlCommand mySqlCommand = new SqlCommand(@"select SNMP_CFG from snmp_setting where Num = '" + nNum.ToString() + "'", mySqlConnection);
@@ -797,7 +832,7 @@ namespace RenneVex
                 }
                 dr.Close();
             }
-            catch (SqlException MySqlEx)
+            catch (Exception MySqlEx)
             {
                 WritLog("Ex1018" + MySqlEx.Message);
             }

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -153,13 +155,16 @@ namespace RenneVex.Tests
         }
 
         [Fact]
-        public void UnknownUserWrongPasswordAndV2cTrapsRaiseNoAlarm()
+        public void UnknownUserWrongPasswordV2cAndTruncatedTrapsRaiseNoAlarm()
         {
             using (Service service = new Service())
+            using (UdpClient udp = new UdpClient())
             {
                 Service.TrapV3("carol", "password3", "unknown user");
                 Service.TrapV3("alice", "password2", "wrong password");
                 Service.Run("snmptrap", "-v 2c -c public 127.0.0.1:1162 \"\" 1.3.6.1.4.1.8072.2.3.0.1 1.3.6.1.4.1.8072.2.3.2.1 s v2c");
+                udp.Send(new byte[] { 0x30, 0x03, 0x02 }, 3, "127.0.0.1", 1162);
+                udp.Send(new byte[] { 0x30, 0x05, 0x02, 0x01, 0x03, 0x30, 0x00 }, 7, "127.0.0.1", 1162);
                 Service.TrapV3("alice", "password1", "marker");
                 Service.WaitFor(() => service.Alarms.Count >= 1, 20);
                 Thread.Sleep(1000);
@@ -187,6 +192,15 @@ namespace RenneVex.Tests
                     onGuard.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public void LinesLoggedFromSeveralThreadsAtOnceAreAllWritten()
+        {
+            string file = AppDomain.CurrentDomain.BaseDirectory + "Log/" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
+            string mark = Guid.NewGuid().ToString("N");
+            Parallel.For(0, 400, i => RenneVex.WritLog(mark + " " + i));
+            Assert.Equal(400, File.ReadAllLines(file).Count(l => l.Contains(mark)));
         }
 
         [Fact]

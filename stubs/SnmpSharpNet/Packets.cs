@@ -17,19 +17,12 @@ namespace SnmpSharpNet
     {
         public Pdu Pdu { get; protected set; }
 
-        // The version field of an SNMP message, or -1 when the buffer holds none.
+        // The version field of an SNMP message; throws SnmpException when the buffer holds none.
         public static int GetProtocolVersion(byte[] buf, int len)
         {
-            try
-            {
-                BerReader r = new BerReader(buf, 0, len);
-                r.Enter(0x30);
-                return r.Int();
-            }
-            catch (Exception)
-            {
-                return -1;
-            }
+            BerReader r = new BerReader(buf, 0, len);
+            r.Enter(0x30);
+            return r.Int();
         }
 
         public abstract void decode(byte[] buf, int len);
@@ -114,18 +107,10 @@ namespace SnmpSharpNet
         }
 
         // Reads the header and the USM parameters without checking or decrypting anything;
-        // a buffer that holds no v3 message leaves EngineId and SecurityName empty.
+        // throws SnmpException when the buffer holds no v3 message.
         public UserSecurityModel GetUSM(byte[] buf, int len)
         {
-            try
-            {
-                ReadHeader(buf, len);
-            }
-            catch (Exception)
-            {
-                USM.EngineId = new OctetString("");
-                USM.SecurityName = new OctetString("");
-            }
+            ReadHeader(buf, len);
             return USM;
         }
 
