@@ -20,7 +20,7 @@ namespace RenneVex.Tests
         public static readonly string Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
         public readonly string Work = Path.Combine(Path.GetTempPath(), "rennevex-" + Guid.NewGuid().ToString("N"));
         private static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RenneVex.exe");
-        private static readonly string LogFile = Path.GetDirectoryName(Exe) + "Log/" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
+        public static readonly string LogFile = Path.GetDirectoryName(Exe) + "Log/" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
         private readonly Process start;
 
         public Service(params string[] environment)
@@ -197,10 +197,9 @@ namespace RenneVex.Tests
         [Fact]
         public void LinesLoggedFromSeveralThreadsAtOnceAreAllWritten()
         {
-            string file = AppDomain.CurrentDomain.BaseDirectory + "Log/" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
             string mark = Guid.NewGuid().ToString("N");
             Parallel.For(0, 400, i => RenneVex.WritLog(mark + " " + i));
-            Assert.Equal(400, File.ReadAllLines(file).Count(l => l.Contains(mark)));
+            Assert.Equal(400, File.ReadAllLines(Service.LogFile).Count(l => l.Contains(mark)));
         }
 
         [Fact]
