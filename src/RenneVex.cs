@@ -312,7 +312,7 @@ namespace RenneVex
                             try
                             {
                                 pkt.decode(indata, inlen);
-                                if ((int)pkt.Pdu.Type != (int)PduType.V2Trap)
+                                if (pkt.Pdu.Type != PduType.V2Trap)
                                 {
                                     strReceiveMsg = strReceiveMsg + "*** NOT an SNMPv2 trap ****";
                                 }
@@ -658,7 +658,7 @@ namespace RenneVex
         private void SignIn_Click() 
         {
             String status = RequestBuilder.Instance.SignIn(gUserName, gPassword, gID);
-            if (!(status == "SUCCESS"))
+            if (status != "SUCCESS")
             {
                 WritLog("Ex0001"+status);
             }
@@ -667,7 +667,7 @@ namespace RenneVex
         private void SignInAg_Click() 
         {
             String status = RequestBuilder.Instance.SignInAg(gUserName, gPassword, gID); 
-            if (!(status == "SUCCESS"))
+            if (status != "SUCCESS")
             {
                 WritLog("Ex1001"+status);
             }
