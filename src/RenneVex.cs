@@ -267,8 +267,7 @@ namespace RenneVex
 
                         String strIP = peer.ToString().Split(':')[0];
 
-                        DateTime TimeNow = DateTime.Now;
-                        String strTime = TimeNow.ToString("G");
+                        String strTime = DateTime.Now.ToString("G");
 
                         int ver = -1;
                         try
@@ -561,9 +560,7 @@ namespace RenneVex
                             {
                                 try
                                 {
-                                    String sTemp = "";
-
-                                    sTemp = SendAlarm_Click(gTrapMsgList[i].IP + ": " + gTrapMsgList[i].Message);
+                                    String sTemp = SendAlarm_Click(gTrapMsgList[i].IP + ": " + gTrapMsgList[i].Message);
 
                                     if (!sTemp.Equals("SUCCESS"))
                                     {
@@ -607,8 +604,7 @@ namespace RenneVex
                            {
                                try
                                {
-                                   String sTemp = "";
-                                   sTemp = SendAlarm_Click(gTrapMsgListSe[i].IP + ": " + gTrapMsgListSe[i].Message);
+                                   String sTemp = SendAlarm_Click(gTrapMsgListSe[i].IP + ": " + gTrapMsgListSe[i].Message);
 
                                    if (!sTemp.Equals("SUCCESS"))
                                    {
@@ -649,10 +645,7 @@ namespace RenneVex
         }
 
         private String SendAlarm_Click(String Msg) {
-
-            String status = RequestBuilder.Instance.SendAlarm(Msg);
-
-            return status;
+            return RequestBuilder.Instance.SendAlarm(Msg);
         }
 
         private void SignIn_Click() 
@@ -689,8 +682,7 @@ namespace RenneVex
 
         private void init_Encrypt()
         {
-            HardwareInfo hw_info = new HardwareInfo();
-            string macAddress = hw_info.GetMacAddressByDos();
+            string macAddress = new HardwareInfo().GetMacAddressByDos();
             string info_key = macAddress.Substring(0, 8);
             gkey = info_key + gkey;
             giv  = info_key.Substring(0, 4) + giv;
