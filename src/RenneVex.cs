@@ -473,7 +473,7 @@ namespace RenneVex
             return null;
         }
 
-        private void AddEventMsg(String strTime, String srtIP, String strReceiveMsg)
+        private void AddEventMsg(String strTime, String strIP, String strReceiveMsg)
         {
             if (!gTrapToEventEnableFlag) {
                 return;
@@ -485,7 +485,7 @@ namespace RenneVex
                 {
                     trap.Cnt = gTrapMsgList.Count().ToString();
                     trap.Time = strTime;
-                    trap.IP = srtIP;
+                    trap.IP = strIP;
                     trap.Message = strReceiveMsg;
                     gTrapMsgList.Add(trap);
 
@@ -494,7 +494,7 @@ namespace RenneVex
                 {
                     trap.Cnt = gTrapMsgListSe.Count().ToString();
                     trap.Time = strTime;
-                    trap.IP = srtIP;
+                    trap.IP = strIP;
                     trap.Message = strReceiveMsg;
                     gTrapMsgListSe.Add(trap);
                 }
